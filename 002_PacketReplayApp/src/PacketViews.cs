@@ -424,7 +424,7 @@ namespace PacketReplayApp
             }
         }
 
-        private static string GetCellText(PacketInfo p, string col)
+        internal static string GetCellText(PacketInfo p, string col)
         {
             switch (col)
             {
