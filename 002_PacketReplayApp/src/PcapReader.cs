@@ -26,6 +26,9 @@ namespace PacketReplayApp
         private readonly bool nano;
         private readonly int linkType;
         private readonly byte[] hdr = new byte[RecordHeaderSize];
+        private byte[] skipBuffer = new byte[2048];
+        private long pos;       // FileStream.Position を毎回問い合わせないよう自前で追う
+        private long length;    // 末尾を越えたときだけ取り直す（追記中のファイルにも追従）
         private readonly object ioLock = new object();
 
         public long FirstRecordOffset => FileHeaderSize;
@@ -55,6 +58,7 @@ namespace PacketReplayApp
                         throw new InvalidDataException($"PCAP ファイルではありません（マジック 0x{magic:X8}）: {path}");
                 }
                 linkType = (int)U32(fh, 20);
+                length = fs.Length;
             }
             catch
             {
@@ -65,7 +69,7 @@ namespace PacketReplayApp
 
         public void SeekToStart() => SeekTo(FirstRecordOffset);
 
-        public void SeekTo(long offset) => fs.Position = offset;
+        public void SeekTo(long offset) => fs.Position = pos = offset;
 
         /// <summary>
         /// 現在位置のレコードを読み、次のレコードへ進む。ファイル末尾や途中で切れた最終レコードでは false。
@@ -75,25 +79,21 @@ namespace PacketReplayApp
         {
             rec = default(Record);
             data = null;
-            long offset = fs.Position;
+            long offset = pos;
             if (!ReadFully(hdr, RecordHeaderSize)) return false;
 
             uint sec = U32(hdr, 0), frac = U32(hdr, 4), incl = U32(hdr, 8);
-            if (offset + RecordHeaderSize + incl > fs.Length) return false;
+            if (pos + incl > length && pos + incl > (length = fs.Length)) return false;
 
             rec.Offset = offset;
             rec.LinkType = linkType;
             rec.Timestamp = Epoch.AddSeconds(sec).AddTicks(nano ? frac / 100 : frac * 10L).ToLocalTime();
 
-            if (copyData)
-            {
-                data = new byte[incl];
-                if (!ReadFully(data, (int)incl)) return false;
-            }
-            else
-            {
-                fs.Seek(incl, SeekOrigin.Current);
-            }
+            // 読み飛ばしもシークせずに読む（シークはバッファを捨てるため索引作成が遅くなる）
+            if (!copyData && skipBuffer.Length < incl) skipBuffer = new byte[incl];
+            byte[] buf = copyData ? new byte[incl] : skipBuffer;
+            if (!ReadFully(buf, (int)incl)) return false;
+            if (copyData) data = buf;
             return true;
         }
 
@@ -119,13 +119,12 @@ namespace PacketReplayApp
             int n = 0;
             while (!token.IsCancellationRequested)
             {
-                long offset = fs.Position;
                 if (!ReadNext(false, out Record rec, out byte[] data)) break;
-                if (n % every == 0) onCheckpoint?.Invoke(n, offset);
+                if (n % every == 0) onCheckpoint?.Invoke(n, rec.Offset);
                 n++;
-                if ((n & 255) == 0) onProgress?.Invoke(n, fs.Position);
+                if ((n & 255) == 0) onProgress?.Invoke(n, pos);
             }
-            onProgress?.Invoke(n, fs.Position);
+            onProgress?.Invoke(n, pos);
             return n;
         }
 
@@ -137,6 +136,7 @@ namespace PacketReplayApp
                 int r = fs.Read(buf, got, len - got);
                 if (r <= 0) return false;
                 got += r;
+                pos += r;
             }
             return true;
         }
