@@ -36,6 +36,7 @@ namespace PacketReplayApp
 
         private StreamingPacketSource fileSource;
         private FilteredStreamingSource filteredSource;
+        private IndexProgressDialog progress;
 
         // 再送中の状態
         private LibPcapLiveDevice replayDevice;
@@ -162,6 +163,7 @@ namespace PacketReplayApp
             }
 
             StopReplay();
+            CloseProgress();   // 前のファイルの進捗表示は、そのソースを破棄する前に閉じる
             listView.Source = src;
             filteredSource?.Dispose();
             filteredSource = null;
@@ -173,7 +175,14 @@ namespace PacketReplayApp
             Logger.Info($"ファイルを開きました: {path}");
 
             // モードレス表示：索引作成中も一覧を閲覧できる
-            new IndexProgressDialog(src).Show(this);
+            progress = new IndexProgressDialog(src);
+            progress.Show(this);
+        }
+
+        private void CloseProgress()
+        {
+            if (progress != null && !progress.IsDisposed) progress.Close();
+            progress = null;
         }
 
         // ---------- フィルタ ----------
@@ -355,6 +364,7 @@ namespace PacketReplayApp
         protected override void OnFormClosing(FormClosingEventArgs e)
         {
             StopReplay();
+            CloseProgress();
             listView.Source = null;
             filteredSource?.Dispose();
             fileSource?.Dispose();
