@@ -45,29 +45,24 @@ namespace PacketReplayApp.Tests
         public static string Write(IList<byte[]> frames, bool bigEndian = false, bool nano = false, int gapMs = 10, int cutLast = 0)
         {
             var ms = new MemoryStream();
-            void U32(long v)
+            void Put(long v, int size)
             {
                 byte[] b = BitConverter.GetBytes((uint)v);
-                if (bigEndian) Array.Reverse(b);
-                ms.Write(b, 0, 4);
+                if (bigEndian) Array.Reverse(b, 0, size);
+                ms.Write(b, 0, size);
             }
-            void U16(int v)
-            {
-                byte[] b = BitConverter.GetBytes((ushort)v);
-                if (bigEndian) Array.Reverse(b);
-                ms.Write(b, 0, 2);
-            }
-            U32(nano ? 0xA1B23C4D : 0xA1B2C3D4); U16(2); U16(4); U32(0); U32(0); U32(65535); U32(1);
+            Put(nano ? 0xA1B23C4D : 0xA1B2C3D4, 4); Put(2, 2); Put(4, 2); Put(0, 4); Put(0, 4); Put(65535, 4); Put(1, 4);
             for (int i = 0; i < frames.Count; i++)
             {
-                long ms_ = (long)i * gapMs;
-                U32(BaseSeconds + ms_ / 1000);
-                U32(nano ? ms_ % 1000 * 1000000 : ms_ % 1000 * 1000);
-                U32(frames[i].Length); U32(frames[i].Length);
+                long at = (long)i * gapMs;
+                Put(BaseSeconds + at / 1000, 4);
+                Put(nano ? at % 1000 * 1000000 : at % 1000 * 1000, 4);
+                Put(frames[i].Length, 4); Put(frames[i].Length, 4);
                 ms.Write(frames[i], 0, frames[i].Length);
             }
+            ms.SetLength(ms.Length - cutLast);
             string path = Path.Combine(Path.GetTempPath(), $"pra-test-{Guid.NewGuid():N}.pcap");
-            File.WriteAllBytes(path, ms.ToArray().AsSpan(0, (int)ms.Length - cutLast).ToArray());
+            File.WriteAllBytes(path, ms.ToArray());
             return path;
         }
 
