@@ -64,13 +64,14 @@ namespace PacketReplayApp.Tests
         [Fact]
         public void StopIndexingKeepsTheRowsCountedSoFar()
         {
-            string path = Pcap.Write(Mixed(30000));
-            SynchronizationContext.SetSynchronizationContext(null);   // CountChanged then runs on the indexer
+            // Large enough that indexing goes on well after the first rows are counted.
+            string path = Pcap.Write(Enumerable.Repeat(Mixed(3), 200000).SelectMany(f => f).ToList());
             using (var src = new StreamingPacketSource(path))
             {
-                src.CountChanged += (s, e) => src.StopIndexing();
+                while (src.Count == 0 && src.IsGrowing) Thread.Yield();
+                src.StopIndexing();
                 WaitIndexed(src);
-                Assert.InRange(src.Count, 1, 29999);
+                Assert.InRange(src.Count, 1, 599999);
                 PacketInfo last = src.GetRow(src.Count - 1);
                 Assert.Equal(src.Count, last.Number);
                 Assert.Null(src.GetRow(src.Count));
