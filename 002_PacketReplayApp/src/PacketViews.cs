@@ -560,16 +560,19 @@ namespace PacketReplayApp
         {
             base.OnMouseMove(e);
             HitInfo hi = HitTest(e.Location);
+            // HitTest gives -1 for the header and for the blank area below the last row alike, so
+            // the header counts as row -3 here.
+            int tipRow = e.Y < headerHeight ? -3 : hi.RowIndex;
             // The tooltip is only reset when the hovered cell changes, which avoids restarting its
             // delay on every mouse move.
-            if (hi.RowIndex == lastTipRow && hi.ColumnIndex == lastTipCol) return;
-            lastTipRow = hi.RowIndex;
+            if (tipRow == lastTipRow && hi.ColumnIndex == lastTipCol) return;
+            lastTipRow = tipRow;
             lastTipCol = hi.ColumnIndex;
 
             string tip = null;
             // A header cell shows the column's own tooltip; an Info cell shows its full text,
             // which may be cut by the ellipsis.
-            if (hi.RowIndex < 0 && hi.ColumnIndex >= 0)
+            if (tipRow == -3 && hi.ColumnIndex >= 0)
                 tip = columns.FirstOrDefault(c => c.Name == hi.ColumnName)?.ToolTip;
             else if (hi.RowIndex >= 0 && hi.ColumnName == "Info")
             {

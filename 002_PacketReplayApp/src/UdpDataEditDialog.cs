@@ -17,9 +17,10 @@ namespace PacketReplayApp
     {
         private readonly PacketInfo packetInfo;
         /// <summary>
-        /// When there is no payload, this equals the buffer length.
+        /// When the frame is not UDP, this equals the buffer length.
         /// </summary>
         private int payloadOffset = 0;  // ペイロード先頭の絶対オフセット
+        private int payloadLength = 0;  // ペイロード長（末尾のパディングやFCSは含まない）
         private byte[] editBuffer;
 
         // UI
@@ -265,13 +266,14 @@ namespace PacketReplayApp
 
                 if (udp != null && udp.PayloadData != null)
                 {
-                    // ペイロードの開始オフセットを計算（全体長 - ペイロード長）
-                    int totalLen = packetInfo.RawData.Length;
+                    // ペイロードの開始オフセットと長さは UDP ペイロードの位置から取る
                     int payloadLen = udp.PayloadData.Length;
-                    // The payload is counted back from the end of the frame. For example, a
-                    // 100-byte frame with a 58-byte payload gives offset 42 (0x002A), which is 14
+                    // The payload is taken where UDP puts it, not counted back from the end of the
+                    // frame, so Ethernet padding or a trailing FCS stays out. For example, a 60-byte
+                    // padded frame with a 2-byte payload gives offset 42 (0x002A), which is 14
                     // Ethernet + 20 IP + 8 UDP.
-                    payloadOffset = totalLen - payloadLen;
+                    payloadOffset = udp.PayloadDataSegment.Offset;
+                    payloadLength = payloadLen;
 
                     lblInfo.Text = $"パケット No.{packetInfo.Number}  " +
                                    $"{packetInfo.SourceIP}:{packetInfo.SourcePort} → " +
@@ -281,7 +283,7 @@ namespace PacketReplayApp
                 }
                 else
                 {
-                    // Setting the offset to the frame length makes the payload length zero, so the
+                    // The payload length stays zero and the offset goes to the frame length, so the
                     // grid and ASCII view show their empty state.
                     payloadOffset = packetInfo.RawData.Length;
                     lblInfo.Text = $"パケット No.{packetInfo.Number}  ─ ペイロードなし";
@@ -300,7 +302,7 @@ namespace PacketReplayApp
         {
             dgvHex.Rows.Clear();
 
-            int payloadLen = editBuffer.Length - payloadOffset;
+            int payloadLen = payloadLength;
             // With no payload, a single grey placeholder row of "--" is shown instead of an empty
             // grid.
             if (payloadLen <= 0)
@@ -309,6 +311,7 @@ namespace PacketReplayApp
                 dgvHex.Rows.Add();
                 dgvHex.Rows[0].HeaderCell.Value = "0000";
                 dgvHex.Rows[0].DefaultCellStyle.BackColor = Color.LightGray;
+                dgvHex.Rows[0].ReadOnly = true;
                 for (int c = 0; c < BytesPerRow; c++)
                     dgvHex[c, 0].Value = "--";
                 return;
@@ -398,7 +401,7 @@ namespace PacketReplayApp
 
         private void UpdateAsciiView()
         {
-            int payloadLen = editBuffer.Length - payloadOffset;
+            int payloadLen = payloadLength;
             if (payloadLen <= 0)
             {
                 rtbAscii.Text = "(ペイロードなし)";
@@ -422,7 +425,8 @@ namespace PacketReplayApp
 
         private void DgvHex_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
         {
-            // 2文字の16進数のみ許可
+            // 2文字の16進数のみ許可（読み取り専用のセルは入力できないので検証しない）
+            if (dgvHex[e.ColumnIndex, e.RowIndex].ReadOnly) return;
             string val = e.FormattedValue?.ToString()?.Trim() ?? "";
             // An empty entry passes here, and CellEndEdit then skips it, so the buffer keeps its
             // previous byte.
@@ -481,7 +485,7 @@ namespace PacketReplayApp
             int col = dgvHex.CurrentCell.ColumnIndex;
             int relOffset = row * BytesPerRow + col;
             int absOffset = payloadOffset + relOffset;
-            int payloadLen = editBuffer.Length - payloadOffset;
+            int payloadLen = payloadLength;
             // The status line updates only for cells inside the payload, so padding cells leave
             // the previous text.
             if (relOffset < payloadLen)
@@ -501,7 +505,7 @@ namespace PacketReplayApp
                 // UDP. A parse failure is swallowed, but RawData has already been replaced.
                 if (udp != null)
                 {
-                    int payloadLen = editBuffer.Length - payloadOffset;
+                    int payloadLen = payloadLength;
                     // The summary shows at most the first 48 payload bytes.
                     string hexSample = BuildHex(editBuffer, payloadOffset, Math.Min(payloadLen, 48));
                     packetInfo.Info = $"UDP {packetInfo.SourcePort} → {packetInfo.DestinationPort} [編集済] | {hexSample}";

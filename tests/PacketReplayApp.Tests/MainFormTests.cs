@@ -166,6 +166,39 @@ namespace PacketReplayApp.Tests
         }
 
         [Fact]
+        public void EditorEditsOnlyThePayloadOfAPaddedFrameAndTheEmptyPlaceholderLetsTheCursorGo()
+        {
+            byte[] Padded(byte[] payload) { var f = new byte[60]; Pcap.Udp(47000, 47001, payload).CopyTo(f, 0); return f; }
+            Ui.Run(() =>
+            {
+                var p = PacketParser.ParseAny(Padded(new byte[] { 0x41, 0x42 }), LinkLayers.Ethernet, DateTime.Now, 1);
+                using (var dlg = new UdpDataEditDialog(p))
+                {
+                    dlg.Show();
+                    var grid = dlg.Controls.OfType<DataGridView>().Single();
+                    Assert.Equal(new object[] { "41", "42", "" }, new[] { grid[0, 0].Value, grid[1, 0].Value, grid[2, 0].Value });
+                    grid.CurrentCell = grid[1, 0];
+                    grid.BeginEdit(true);
+                    grid.EditingControl.Text = "4a";
+                    grid.EndEdit();
+                    dlg.Controls.OfType<Button>().Single(b => b.Text.StartsWith("OK")).PerformClick();
+                }
+                Assert.Equal(0x4A, p.RawData[43]);
+                Assert.All(p.RawData.Skip(44), b => Assert.Equal(0, b));
+
+                using (var dlg = new UdpDataEditDialog(PacketParser.ParseAny(Padded(new byte[0]), LinkLayers.Ethernet, DateTime.Now, 2)))
+                {
+                    dlg.Show();
+                    var grid = dlg.Controls.OfType<DataGridView>().Single();
+                    grid.CurrentCell = grid[0, 0];
+                    grid.BeginEdit(true);   // a click or F2 on the placeholder
+                    grid.CurrentCell = grid[1, 0];
+                    Assert.Equal(1, grid.CurrentCell.ColumnIndex);
+                }
+            });
+        }
+
+        [Fact]
         public void FilterPredicateIgnoresBlanksAndCaseAndComparesWhatTheListShows()
         {
             var udp = PacketParser.ParseAny(Pcap.Udp(1234, 53, new byte[4]), LinkLayers.Ethernet, DateTime.Now, 1);
