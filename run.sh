@@ -20,12 +20,12 @@ test)
     ;;
 start)
     # 製品のセットアップが本物のインストーラを同梱する場所（exe と同じフォルダ）に代役を置く
-    cp $stub 002_PacketReplayApp/bin/Debug/net48/
-    cd 002_PacketReplayApp/bin/Debug/net48
+    cp $stub PacketReplayApp/bin/Debug/net48/
+    cd PacketReplayApp/bin/Debug/net48
     if [ -n "$DISPLAY" ]; then exec mono PacketReplayApp.exe; else exec xvfb-run -a mono PacketReplayApp.exe; fi
     ;;
 setup)
-    out=001_PacketReplayAppSetupCustomAction/bin/Debug/net48
+    out=PacketReplayAppSetupCustomAction/bin/Debug/net48
     cp $stub $out/
     rc=0
     if [ "$2" = /u ]; then
