@@ -87,24 +87,24 @@ namespace PacketReplayApp
                 var item = Items[e.Index] as InterfaceItem;
                 // An 11 px dot, 5 px from the left and vertically centred; with a 20 px row dy is
                 // Top + 4.
-                const int ds = 11;
+                const int dotSize = 11;
                 int dx = e.Bounds.Left + 5;
-                int dy = e.Bounds.Top + (e.Bounds.Height - ds) / 2;
+                int dy = e.Bounds.Top + (e.Bounds.Height - dotSize) / 2;
 
                 using (var b = new SolidBrush(item != null && item.IsActive ? Color.LimeGreen : Color.White))
                 {
-                    e.Graphics.FillEllipse(b, dx, dy, ds, ds);
+                    e.Graphics.FillEllipse(b, dx, dy, dotSize, dotSize);
                 }
                 using (var p = new Pen(Color.Gray))
                 {
-                    e.Graphics.DrawEllipse(p, dx, dy, ds, ds);
+                    e.Graphics.DrawEllipse(p, dx, dy, dotSize, dotSize);
                 }
 
                 string name = item != null ? item.Name : (Items[e.Index]?.ToString() ?? string.Empty);
                 // Text starts at Left + 22 (5 margin, 11 dot, 6 gap), and the width shrinks by the
                 // same 22 so it ends at the row's right edge.
-                var textRect = new Rectangle(dx + ds + 6, e.Bounds.Top,
-                    e.Bounds.Width - (ds + 11), e.Bounds.Height);
+                var textRect = new Rectangle(dx + dotSize + 6, e.Bounds.Top,
+                    e.Bounds.Width - (dotSize + 11), e.Bounds.Height);
                 // NoPrefix shows '&' in adapter names literally; EndEllipsis cuts long names with
                 // "...".
                 TextRenderer.DrawText(e.Graphics, name, Font, textRect, e.ForeColor,

@@ -74,31 +74,31 @@ namespace PacketReplayApp
             // TCP is checked before UDP, so a packet yielding both is reported as TCP.
             TcpPacket tcp = pkt.Extract<TcpPacket>();
             UdpPacket udp = pkt.Extract<UdpPacket>();
-            string base_;
+            string baseText;
             if (tcp != null)
             {
                 info.SourcePort      = tcp.SourcePort;
                 info.DestinationPort = tcp.DestinationPort;
-                base_ = $"TCP {tcp.SourcePort} → {tcp.DestinationPort} [{tcp.Flags}]";
+                baseText = $"TCP {tcp.SourcePort} → {tcp.DestinationPort} [{tcp.Flags}]";
             }
             else if (udp != null)
             {
                 info.SourcePort      = udp.SourcePort;
                 info.DestinationPort = udp.DestinationPort;
-                base_ = $"UDP {udp.SourcePort} → {udp.DestinationPort}";
+                baseText = $"UDP {udp.SourcePort} → {udp.DestinationPort}";
             }
             else
             {
                 // With no TCP or UDP layer the protocol name stands alone. In ParseAny it may be
                 // empty when no IP layer was found.
-                base_ = info.Protocol ?? string.Empty;
+                baseText = info.Protocol ?? string.Empty;
             }
 
             string hex = Hex(info.RawData, 48);
             // With both parts present the summary reads "TCP 80 → 5000 [...] | 45 00 ..."; when
             // one part is empty, only the other is used, with no separator.
-            info.Info = string.IsNullOrEmpty(hex) ? base_ :
-                        (string.IsNullOrEmpty(base_) ? hex : base_ + " | " + hex);
+            info.Info = string.IsNullOrEmpty(hex) ? baseText :
+                        (string.IsNullOrEmpty(baseText) ? hex : baseText + " | " + hex);
         }
 
         public static string Hex(byte[] d, int max)

@@ -350,8 +350,8 @@ namespace PacketReplayApp
         protected override void OnPaint(PaintEventArgs e)
         {
             Graphics g = e.Graphics;
-            int ca = ContentAreaWidth;
-            int ca_h = ContentAreaHeight;
+            int areaWidth = ContentAreaWidth;
+            int areaHeight = ContentAreaHeight;
             int hOffset = hscroll.Visible ? hscroll.Value : 0;
 
             int contentWidth;
@@ -360,7 +360,7 @@ namespace PacketReplayApp
             g.Clear(BackColor);
 
             // Header
-            Rectangle headerRect = new Rectangle(0, 0, ca, headerHeight);
+            Rectangle headerRect = new Rectangle(0, 0, areaWidth, headerHeight);
             using (SolidBrush hb = new SolidBrush(SystemColors.Control))
                 g.FillRectangle(hb, headerRect);
             foreach (var ci in layout)
@@ -372,7 +372,7 @@ namespace PacketReplayApp
                     g.DrawLine(sp, ci.X + ci.W - hOffset, 0, ci.X + ci.W - hOffset, headerHeight);
             }
             using (Pen sp = new Pen(SystemColors.ControlDark))
-                g.DrawLine(sp, 0, headerHeight - 1, ca, headerHeight - 1);
+                g.DrawLine(sp, 0, headerHeight - 1, areaWidth, headerHeight - 1);
 
             // Rows
             int count = source != null ? source.Count : 0;
@@ -380,35 +380,35 @@ namespace PacketReplayApp
             using (Pen gridPen = new Pen(Color.FromArgb(230, 230, 230)))
             using (Pen gridPenLight = new Pen(Color.FromArgb(238, 238, 238)))
             {
-                for (int R = topRow; R < count && y < ca_h; R++)
+                for (int row = topRow; row < count && y < areaHeight; row++)
                 {
-                    bool isSel = selected.Contains(R);
-                    bool isHL = R == highlightIndex;
+                    bool isSel = selected.Contains(row);
+                    bool isHL = row == highlightIndex;
                     // Selection colour wins over the playhead colour when a row is both.
                     Color back = isSel ? SystemColors.Highlight : (isHL ? Color.LightGreen : BackColor);
                     Color fore = isSel ? SystemColors.HighlightText : ForeColor;
 
-                    Rectangle rowRect = new Rectangle(0, y, ca, rowHeight);
+                    Rectangle rowRect = new Rectangle(0, y, areaWidth, rowHeight);
                     if (back != BackColor)
                         using (SolidBrush fb = new SolidBrush(back)) g.FillRectangle(fb, rowRect);
 
                     // Rows are read only as they are painted. A null row still gets its background
                     // and grid lines.
-                    PacketInfo p = source.GetRow(R);
+                    PacketInfo p = source.GetRow(row);
                     if (p != null)
                     {
                         foreach (var ci in layout)
                         {
                             int cellX = ci.X - hOffset;
                             // Columns wholly outside the view are not drawn.
-                            if (cellX + ci.W < 0 || cellX > ca) continue; // horizontal clip
+                            if (cellX + ci.W < 0 || cellX > areaWidth) continue; // horizontal clip
                             Rectangle cr = new Rectangle(cellX + CellPadLeft, y, ci.W - CellPadLeft - 2, rowHeight);
                             string text = GetCellText(p, ci.Col.Name);
                             TextRenderer.DrawText(g, text, Font, cr, fore,
                                 TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                         }
                     }
-                    g.DrawLine(gridPen, 0, y + rowHeight - 1, ca, y + rowHeight - 1);
+                    g.DrawLine(gridPen, 0, y + rowHeight - 1, areaWidth, y + rowHeight - 1);
                     foreach (var ci in layout)
                         g.DrawLine(gridPenLight, ci.X + ci.W - hOffset, y, ci.X + ci.W - hOffset, y + rowHeight);
                     y += rowHeight;

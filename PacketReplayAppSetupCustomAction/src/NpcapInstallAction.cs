@@ -90,13 +90,13 @@ namespace PacketReplayApp.SetupCustomActions
             }
 
             // System32内のNpcapフォルダ確認
-            string npcapDll = Path.Combine(
+            string npcapDir = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.System),
                 "Npcap");
             // The folder existing is enough, even if the service key is absent.
-            if (Directory.Exists(npcapDll))
+            if (Directory.Exists(npcapDir))
             {
-                LogMessage($"Npcapフォルダを検出しました: {npcapDll}");
+                LogMessage($"Npcapフォルダを検出しました: {npcapDir}");
                 return true;
             }
 
