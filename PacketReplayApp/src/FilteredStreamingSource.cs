@@ -78,7 +78,7 @@ namespace PacketReplayApp
                         // Numbers are 1-based and count every record, matching or not, so a row
                         // keeps its number from the full file.
                         int num = ++pktNum;
-                        var pkt = PacketParser.ParseAny(data, (LinkLayers)(ushort)rec.LinkType, rec.Timestamp, num);
+                        var pkt = PacketParser.ParseAny(data, (LinkLayers)rec.LinkType, rec.Timestamp, num);
                         if (predicate(pkt))
                         {
                             // Both lists grow under the lock GetRow reads with, so an offset and
@@ -125,7 +125,7 @@ namespace PacketReplayApp
             try
             {
                 var data = randomReader.ReadDataAt(off, out var rec);
-                return PacketParser.ParseAny(data, (LinkLayers)(ushort)rec.LinkType, rec.Timestamp, num);
+                return PacketParser.ParseAny(data, (LinkLayers)rec.LinkType, rec.Timestamp, num);
             }
             catch (Exception ex)
             {

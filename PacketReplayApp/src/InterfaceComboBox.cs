@@ -15,7 +15,7 @@ namespace PacketReplayApp
     /// </summary>
     public class InterfaceComboBox : ComboBox
     {
-        private readonly Timer timer = new Timer { Interval = 100 };  // たまに来るパケットも見逃さない
+        private readonly Timer timer = new Timer { Interval = PollMs };  // たまに来るパケットも見逃さない
 
         private const int PollMs = 100;
         /// <summary>

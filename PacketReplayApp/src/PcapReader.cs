@@ -119,7 +119,7 @@ namespace PacketReplayApp
             int n = 0;
             while (!token.IsCancellationRequested)
             {
-                if (!ReadNext(false, out Record rec, out byte[] data)) break;
+                if (!ReadNext(false, out Record rec, out _)) break;
                 if (n % every == 0) onCheckpoint?.Invoke(n, rec.Offset);
                 n++;
                 if ((n & 255) == 0) onProgress?.Invoke(n, pos);

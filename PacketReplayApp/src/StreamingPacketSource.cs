@@ -161,9 +161,7 @@ namespace PacketReplayApp
                 randomReader.SeekTo(seekOffset);
                 for (int s = seekIdx; s < target; s++)
                 {
-                    PcapReader.Record sr;
-                    byte[] sd;
-                    if (!randomReader.ReadNext(false, out sr, out sd))
+                    if (!randomReader.ReadNext(false, out _, out _))
                     {
                         // If the file ends while skipping, the window starts where reading stopped
                         // so that cacheStart matches the records actually decoded.
@@ -181,8 +179,7 @@ namespace PacketReplayApp
                     if (!randomReader.ReadNext(true, out r, out data)) break;
                     // The row number passed is one-based, so cache slot w holds packet number
                     // target + w + 1.
-                    var pkt = PacketParser.ParseAny(data, (PacketDotNet.LinkLayers)(ushort)r.LinkType, r.Timestamp, target + w + 1);
-                    window[w] = pkt;
+                    window[w] = PacketParser.ParseAny(data, (LinkLayers)r.LinkType, r.Timestamp, target + w + 1);
                     n++;
                 }
 

@@ -261,24 +261,22 @@ namespace PacketReplayApp
             try
             {
                 var packet = Packet.ParsePacket(LinkLayers.Ethernet, packetInfo.RawData);
-                var ip = packet.Extract<IPPacket>();
                 var udp = packet.Extract<UdpPacket>();
 
                 if (udp != null && udp.PayloadData != null)
                 {
                     // ペイロードの開始オフセットと長さは UDP ペイロードの位置から取る
-                    int payloadLen = udp.PayloadData.Length;
                     // The payload is taken where UDP puts it, not counted back from the end of the
                     // frame, so Ethernet padding or a trailing FCS stays out. For example, a 60-byte
                     // padded frame with a 2-byte payload gives offset 42 (0x002A), which is 14
                     // Ethernet + 20 IP + 8 UDP.
                     payloadOffset = udp.PayloadDataSegment.Offset;
-                    payloadLength = payloadLen;
+                    payloadLength = udp.PayloadData.Length;
 
                     lblInfo.Text = $"パケット No.{packetInfo.Number}  " +
                                    $"{packetInfo.SourceIP}:{packetInfo.SourcePort} → " +
                                    $"{packetInfo.DestinationIP}:{packetInfo.DestinationPort}  " +
-                                   $"UDPペイロード: {payloadLen} バイト  " +
+                                   $"UDPペイロード: {payloadLength} バイト  " +
                                    $"(オフセット 0x{payloadOffset:X4})";
                 }
                 else
@@ -302,10 +300,9 @@ namespace PacketReplayApp
         {
             dgvHex.Rows.Clear();
 
-            int payloadLen = payloadLength;
             // With no payload, a single grey placeholder row of "--" is shown instead of an empty
             // grid.
-            if (payloadLen <= 0)
+            if (payloadLength <= 0)
             {
                 // ペイロードなし
                 dgvHex.Rows.Add();
@@ -318,7 +315,7 @@ namespace PacketReplayApp
             }
 
             // This rounds up to whole rows, so 33 bytes need 3 rows.
-            int rowCount = (payloadLen + BytesPerRow - 1) / BytesPerRow;
+            int rowCount = (payloadLength + BytesPerRow - 1) / BytesPerRow;
             dgvHex.Rows.Add(rowCount);
 
             for (int row = 0; row < rowCount; row++)
@@ -330,7 +327,7 @@ namespace PacketReplayApp
                 for (int col = 0; col < BytesPerRow; col++)
                 {
                     int byteIdx = offset + col;
-                    if (byteIdx < payloadLen)
+                    if (byteIdx < payloadLength)
                     {
                         byte val = editBuffer[payloadOffset + byteIdx];
                         dgvHex[col, row].Value = val.ToString("X2");
@@ -401,17 +398,16 @@ namespace PacketReplayApp
 
         private void UpdateAsciiView()
         {
-            int payloadLen = payloadLength;
-            if (payloadLen <= 0)
+            if (payloadLength <= 0)
             {
                 rtbAscii.Text = "(ペイロードなし)";
                 return;
             }
 
             var sb = new StringBuilder();
-            for (int i = 0; i < payloadLen; i += BytesPerRow)
+            for (int i = 0; i < payloadLength; i += BytesPerRow)
             {
-                for (int j = i; j < Math.Min(i + BytesPerRow, payloadLen); j++)
+                for (int j = i; j < Math.Min(i + BytesPerRow, payloadLength); j++)
                 {
                     byte b = editBuffer[payloadOffset + j];
                     // Only printable ASCII from 0x20 to 0x7E is shown. Every other byte appears as
@@ -485,10 +481,9 @@ namespace PacketReplayApp
             int col = dgvHex.CurrentCell.ColumnIndex;
             int relOffset = row * BytesPerRow + col;
             int absOffset = payloadOffset + relOffset;
-            int payloadLen = payloadLength;
             // The status line updates only for cells inside the payload, so padding cells leave
             // the previous text.
-            if (relOffset < payloadLen)
+            if (relOffset < payloadLength)
                 lblStatus.Text = $"ペイロードオフセット: 0x{relOffset:X4} ({relOffset})  絶対オフセット: 0x{absOffset:X4}";
         }
 
@@ -505,9 +500,8 @@ namespace PacketReplayApp
                 // UDP. A parse failure is swallowed, but RawData has already been replaced.
                 if (udp != null)
                 {
-                    int payloadLen = payloadLength;
                     // The summary shows at most the first 48 payload bytes.
-                    string hexSample = BuildHex(editBuffer, payloadOffset, Math.Min(payloadLen, 48));
+                    string hexSample = BuildHex(editBuffer, payloadOffset, Math.Min(payloadLength, 48));
                     packetInfo.Info = $"UDP {packetInfo.SourcePort} → {packetInfo.DestinationPort} [編集済] | {hexSample}";
                     packetInfo.Length = editBuffer.Length;
                 }
